@@ -138,6 +138,11 @@ namespace CrackMorePlayers
             Log.LogInfo($"{Name} {Version} loaded, MaxPlayers = {MaxPlayers.Value}");
         }
 
+        private void Update()
+        {
+            QuartersAnnex.EnsureBuilt();
+        }
+
         /// <summary>
         /// ModHandshake reads this by name and appends it to the token, so the annex setting must
         /// match the host's. The null check covers calls before Awake.
