@@ -35,7 +35,7 @@ public static class Level
             quartersDoor.reader = Part(door, "BadgeReader", door.position).gameObject.AddComponent<BadgeReader>();
             Box(room, "Bed", room.position + new Vector3(1, 0.3f, 1), new Vector3(1, 0.5f, 2), false).gameObject.AddComponent<Bed>().room = quarters;
             Light light = Part(room, "Light", room.position + new Vector3(0, 3, 0)).gameObject.AddComponent<Light>();
-            light.type = LightType.Spot;
+            (light.type, light.color, light.range, light.spotAngle, light.innerSpotAngle) = (LightType.Spot, new Color(1, 0.9f, 0.8f), 6, 60, 40);
             light.renderingLayerMask = 5;
             Part(room, "PF_Item_Mug", room.position);
             Part(room, "PF_Whiteboard", room.position);
