@@ -50,7 +50,7 @@ namespace UnityEngine
             var map = new Dictionary<object, object>();
             GameObject copy = CopyTree(original, map);
             copy.transform.SetParent(parent, false);
-            foreach (var pair in map.ToArray())
+            foreach (var pair in map)
             {
                 if (pair.Key is Component c && !(c is Transform))
                     CopyFields(c, pair.Value, map);

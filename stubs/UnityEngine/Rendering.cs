@@ -123,13 +123,12 @@ namespace UnityEngine
             get
             {
                 Mesh mesh = GetComponent<MeshFilter>()?.sharedMesh;
+                if (mesh == null) return new Bounds(transform.position, Vector3.zero);
                 Matrix4x4 m = transform.localToWorldMatrix;
-                var b = new Bounds(transform.position, Vector3.zero);
-                if (mesh == null) return b;
-                b.center = m.MultiplyPoint3x4(mesh.bounds.center);
+                Vector3 e = mesh.bounds.extents;
+                var b = new Bounds(m.MultiplyPoint3x4(mesh.bounds.center), Vector3.zero);
                 for (int i = 0; i < 8; i++)
                 {
-                    Vector3 e = mesh.bounds.extents;
                     b.Encapsulate(m.MultiplyPoint3x4(mesh.bounds.center + new Vector3(i % 2 == 0 ? e.x : -e.x, i / 2 % 2 == 0 ? e.y : -e.y, i / 4 == 0 ? e.z : -e.z)));
                 }
                 return b;
