@@ -297,6 +297,8 @@ internal static class QuartersAnnex
         if (ceiling == null)
             throw new InvalidOperationException("missing lobby ceiling");
         MeshRenderer tile = ceiling.GetComponent<MeshRenderer>();
+        // The lining takes the plaster UV of the ceiling vertex nearest the hatch centre.
+        Vector2 plasterUv = _meshData[KeyOf(ceiling, root)].NearestUv0(HatchCenter + Vector3.up * CeilingY);
         // Here original and target are the same renderer. The real ceiling's batched renderer is
         // hidden and replaced by a cut child.
         RebuildVisual(tile, tile, KeyOf(ceiling, root), hatch);
@@ -309,8 +311,6 @@ internal static class QuartersAnnex
         float h = Offset.y + 0.05f - below;
         float t = 0.05f;
         Material eggshell = tile.sharedMaterial;
-        // The lining takes the plaster UV of the ceiling vertex nearest the hatch centre.
-        Vector2 plasterUv = _meshData[KeyOf(ceiling, root)].NearestUv0(HatchCenter + Vector3.up * CeilingY);
         Vector3 c = HatchCenter;
         // The two X-side walls are 2t longer in z so they close the corners left by the Z-side
         // walls.
