@@ -297,7 +297,8 @@ internal static class QuartersAnnex
         if (ceiling == null)
             throw new InvalidOperationException("missing lobby ceiling");
         MeshRenderer tile = ceiling.GetComponent<MeshRenderer>();
-        // The lining takes the plaster UV of the ceiling vertex nearest the hatch centre.
+        // The lining takes the plaster UV of the ceiling vertex nearest the hatch centre. Must be
+        // read before the real ceiling is changed, so a missing entry fails with the ceiling whole.
         Vector2 plasterUv = _meshData[KeyOf(ceiling, root)].NearestUv0(HatchCenter + Vector3.up * CeilingY);
         // Here original and target are the same renderer. The real ceiling's batched renderer is
         // hidden and replaced by a cut child.
