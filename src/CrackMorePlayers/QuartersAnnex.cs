@@ -198,7 +198,6 @@ internal static class QuartersAnnex
         if (floor == null)
             throw new InvalidOperationException("missing lobby floor");
 
-        int cut = 0;
         foreach ((MeshRenderer original, MeshRenderer target, string key) in visuals)
         {
             // Renderers destroyed by the drops above compare equal to null here.
@@ -210,7 +209,6 @@ internal static class QuartersAnnex
             Rect? hole = def ? HatchRect(HatchCenter - Offset) : (Rect?)null;
 
             RebuildVisual(original, target, key, hole);
-            cut++;
         }
 
         // The annex was already moved by Offset, so the collider cut takes the hatch's actual
