@@ -203,10 +203,10 @@ internal static class QuartersAnnex
             // Renderers destroyed by the drops above compare equal to null here.
             if (target == null)
                 continue;
-            bool def = target.transform == floor;
+            bool isFloor = target.transform == floor;
             // Extracted meshes are in the original's world space, so the floor hole is given where
             // the real floor lies under the hatch. That is HatchCenter - Offset, x around -28.8.
-            Rect? hole = def ? HatchRect(HatchCenter - Offset) : (Rect?)null;
+            Rect? hole = isFloor ? HatchRect(HatchCenter - Offset) : null;
 
             RebuildVisual(original, target, key, hole);
         }
