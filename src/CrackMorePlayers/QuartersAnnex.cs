@@ -370,13 +370,13 @@ internal static class QuartersAnnex
     private static void AddLining(Transform parent, Material material, Vector2 uv, Vector3 center, Vector3 size)
     {
         // The primitive also brings a BoxCollider, so each lining is solid.
-        GameObject quad = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        quad.name = "CMP_HatchLining";
-        quad.transform.SetParent(parent, false);
-        quad.transform.SetPositionAndRotation(center, Quaternion.identity);
-        quad.transform.localScale = size;
+        GameObject lining = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        lining.name = "CMP_HatchLining";
+        lining.transform.SetParent(parent, false);
+        lining.transform.SetPositionAndRotation(center, Quaternion.identity);
+        lining.transform.localScale = size;
 
-        MeshFilter f = quad.GetComponent<MeshFilter>();
+        MeshFilter f = lining.GetComponent<MeshFilter>();
         // The shared mesh is built once and kept across builds. Only the first call's uv ever
         // takes effect.
         if (_liningMesh == null)
@@ -391,7 +391,7 @@ internal static class QuartersAnnex
         f.sharedMesh = _liningMesh;
 
         if (material != null)
-            quad.GetComponent<MeshRenderer>().sharedMaterial = material;
+            lining.GetComponent<MeshRenderer>().sharedMaterial = material;
     }
 
     // Replaces the box with up to four boxes around the hole.
