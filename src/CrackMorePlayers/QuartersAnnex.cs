@@ -672,7 +672,7 @@ internal static class QuartersAnnex
             Matrix4x4 toLocal = orig.worldToLocalMatrix;
             // The transpose of localToWorld is the inverse transpose of worldToLocal, which keeps
             // normals perpendicular under non-uniform scale.
-            Matrix4x4 toWorld = orig.localToWorldMatrix.transpose;
+            Matrix4x4 normalToLocal = orig.localToWorldMatrix.transpose;
             int n = verts.Count;
             Vector3[] p = new Vector3[n], nrm = new Vector3[n];
             Vector4[] t = new Vector4[n];
@@ -681,7 +681,7 @@ internal static class QuartersAnnex
             {
                 Vert v = verts[i];
                 p[i] = toLocal.MultiplyPoint3x4(v.P);
-                nrm[i] = toWorld.MultiplyVector(v.N).normalized;
+                nrm[i] = normalToLocal.MultiplyVector(v.N).normalized;
                 // Only the direction is transformed. w holds the tangent sign and is kept as it
                 // is.
                 Vector3 tv = toLocal.MultiplyVector(new Vector3(v.T.x, v.T.y, v.T.z)).normalized;
