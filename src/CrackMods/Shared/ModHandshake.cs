@@ -81,8 +81,8 @@ namespace CrackMods.Shared
             // throw.
             Dictionary<string, string> Parse(string s) => (s ?? "")
                 .Split(';')
-                .Where(r => r.Contains("="))
-                .ToDictionary(t => t.Substring(0, t.IndexOf('=')), w => w.Substring(w.IndexOf('=') + 1));
+                .Where(e => e.Contains("="))
+                .ToDictionary(e => e.Substring(0, e.IndexOf('=')), e => e.Substring(e.IndexOf('=') + 1));
             var h = Parse(host);
             var l = Parse(local);
             var diffs = new List<string>();
