@@ -442,14 +442,14 @@ internal static class QuartersAnnex
     {
         // Only statically batched renderers need rebuilding. The others draw their own mesh
         // correctly.
-        MeshRenderer or = o.GetComponent<MeshRenderer>();
-        if (or != null && or.isPartOfStaticBatch)
-            visuals.Add((or, c.GetComponent<MeshRenderer>(), keyPrefix + KeyOf(o, root)));
+        MeshRenderer renderer = o.GetComponent<MeshRenderer>();
+        if (renderer != null && renderer.isPartOfStaticBatch)
+            visuals.Add((renderer, c.GetComponent<MeshRenderer>(), keyPrefix + KeyOf(o, root)));
 
-        NetworkIdentity idn = o.GetComponent<NetworkIdentity>();
+        NetworkIdentity identity = o.GetComponent<NetworkIdentity>();
         // Gate copies pass null identities, since their networking is stripped anyway.
-        if (idn != null && identities != null)
-            identities.Add((idn, c.GetComponent<NetworkIdentity>()));
+        if (identity != null && identities != null)
+            identities.Add((identity, c.GetComponent<NetworkIdentity>()));
 
         for (int i = 0; i < o.childCount; i++)
             Pair(o.GetChild(i), c.GetChild(i), root, keyPrefix, visuals, identities);
