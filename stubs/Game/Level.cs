@@ -114,11 +114,11 @@ public static class Level
                 w.Write(key.Length);
                 w.Write(key.ToCharArray());
                 Mesh mesh = renderer.GetComponent<MeshFilter>().sharedMesh;
-                Matrix4x4 toWorld = renderer.transform.localToWorldMatrix, normals = renderer.transform.worldToLocalMatrix.transpose;
+                Matrix4x4 toWorld = renderer.transform.localToWorldMatrix, normalToWorld = renderer.transform.worldToLocalMatrix.transpose;
                 w.Write(mesh.vertexCount);
                 w.Write(mesh.subMeshCount);
                 foreach (Vector3 v in mesh.vertices) Write(w, toWorld.MultiplyPoint3x4(v));
-                foreach (Vector3 n in mesh.normals) Write(w, normals.MultiplyVector(n).normalized);
+                foreach (Vector3 n in mesh.normals) Write(w, normalToWorld.MultiplyVector(n).normalized);
                 foreach (Vector4 t in mesh.tangents)
                 {
                     Write(w, toWorld.MultiplyVector(new Vector3(t.x, t.y, t.z)).normalized);
